@@ -26,7 +26,7 @@ namespace UnityEngine
 
         public static T FindObjectOfType<T>() where T : Object
         {
-            return GameObject.all.Where(o => o.activeInHierarchy).SelectMany(o => o.components).OfType<T>().FirstOrDefault();
+            return GameObject.ActiveComponents<T>().FirstOrDefault();
         }
     }
 
@@ -102,6 +102,11 @@ namespace UnityEngine
             {
                 PlayerLoop.Send(behaviour, methodName, value);
             }
+        }
+
+        internal static IEnumerable<T> ActiveComponents<T>()
+        {
+            return all.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<T>());
         }
 
         internal Component Add(Component component)

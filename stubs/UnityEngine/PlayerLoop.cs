@@ -119,7 +119,7 @@ namespace UnityEngine
 
         static List<MonoBehaviour> Behaviours()
         {
-            return GameObject.all.Where(o => o.activeInHierarchy).SelectMany(o => o.components.OfType<MonoBehaviour>()).ToList();
+            return GameObject.ActiveComponents<MonoBehaviour>().ToList();
         }
     }
 
