@@ -287,8 +287,12 @@ public class ExamTests
     [Fact]
     public void ExitAsksPausesTheKeysAndQuitsFromTheCompletionForm()
     {
-        StartExam(Item("RT Air", 125, 0, 0, 0));
-        Run("click Exit Button", "key X");
+        File.WriteAllText("exam.xml", Exam(Item("RT Air", 125, 0, 0, 0)));
+        Start();
+        Run("click Exit Button", "click NoButton", "key X");
+        Assert.Contains("Exam Ready Overlay", screen);
+        Assert.Contains("Masking Value \"0\"", screen);
+        Run("click Start Exam Button", "click Exit Button", "key X");
         Assert.Contains("Confirmation", screen);
         Assert.Contains("Masking Value \"0\"", screen);
         Run("click NoButton", "key X");

@@ -11,7 +11,7 @@ namespace UnityEngine.Networking
         public string text { get; internal set; }
     }
 
-    public class UnityWebRequest
+    public class UnityWebRequest : IDisposable
     {
         static readonly HttpClient client = new HttpClient();
         string url;
@@ -24,6 +24,14 @@ namespace UnityEngine.Networking
         public static UnityWebRequest Get(string uri)
         {
             return new UnityWebRequest { url = uri };
+        }
+
+        /// <summary>
+        /// The engine frees the request's native buffers here; this stand-in holds none, as its response is
+        /// disposed once read.
+        /// </summary>
+        public void Dispose()
+        {
         }
 
         /// <summary>

@@ -23,6 +23,11 @@ namespace UnityEngine.Events
             listeners.Add(call);
         }
 
+        public void RemoveAllListeners()
+        {
+            listeners.Clear();
+        }
+
         public void Invoke()
         {
             foreach (var listener in listeners.ToList())
