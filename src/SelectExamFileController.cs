@@ -35,12 +35,11 @@ public class SelectExamFileController : MonoBehaviour
             foreach (var file in filePaths)
             {
                 var newButton = Instantiate(itemButton.gameObject);
-                var newButtonRectTransform = newButton.GetComponent<RectTransform>();
                 // Each copy of the template button is placed one button height below the previous
                 // one, starting at the template's position.
                 newButton.transform.SetPositionAndRotation(itemButton.transform.position + new Vector3(0, -(itemButtonRectTransform.rect.height * i++)), Quaternion.identity);
                 newButton.transform.SetParent(content);
-                newButton.GetComponentInChildren<Text>().text = System.IO.Path.GetFileName(file);
+                newButton.GetComponentInChildren<Text>().text = Path.GetFileName(file);
                 newButton.GetComponent<Button>().onClick.AddListener(() =>
                 {
                     Debug.Log(file);
